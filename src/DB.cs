@@ -1214,13 +1214,13 @@ namespace MO
 
             string[] init_ver = jsonString_INIT.Split('|');
 
-            GM.Ins.init.scene_ver = byte.Parse(init_ver[1]);
-            GM.Ins.init.update_ver = byte.Parse(init_ver[2]);
+            GM.Ins.init.scene_ver = byte.Parse(init_ver[0]);
+            GM.Ins.init.update_ver = byte.Parse(init_ver[1]);
             for (int i = 0; i < 19; i++)
             {
-                GM.Ins.init.study_ver[i] = byte.Parse(init_ver[i + 3]);
+                GM.Ins.init.study_ver[i] = byte.Parse(init_ver[i + 2]);
             }
-            GM.Ins.init.system = byte.Parse(init_ver[22]);
+            GM.Ins.init.system = byte.Parse(init_ver[21]);
         }
         #endregion
     }

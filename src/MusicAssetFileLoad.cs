@@ -254,7 +254,7 @@ namespace MO {
                 sb.Append("Piano/");
             }
 
-            if (GM.Ins.musicListMode == GM.MusicListMode.Normal || GM.Ins.musicListMode == GM.MusicListMode.Practice) {
+            if (GM.Ins.musicListMode == GM.MusicListMode.Arcade || GM.Ins.musicListMode == GM.MusicListMode.Practice) {
                 sb.Append(GM.Ins.playMusicSelect.musicInfo.musicID.ToLower());
                 version = GM.Ins.playMusicSelect.musicInfo.ver;
             } else if (GM.Ins.musicListMode == GM.MusicListMode.Study || GM.Ins.musicListMode == GM.MusicListMode.StudyPractice) {

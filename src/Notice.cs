@@ -3,10 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.Networking;
 using UnityEngine.UI;
-using static UnityEngine.UI.Dropdown;
 
 namespace MO {
 	public class Notice {

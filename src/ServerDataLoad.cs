@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Networking;
 using UnityEngine.Events;
-using UnityEngine.Purchasing;
 using System;
 
 namespace MO

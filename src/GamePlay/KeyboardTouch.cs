@@ -25,7 +25,7 @@ namespace MO.GamePlay
 
         /// <summary>
         /// Per finger id, the 1-based number of the piano key that finger holds, or 0 for none;
-        /// keys are passed on 0-based, so 0 stays free as the "nothing held" marker.
+        /// keys are passed on as they are, so 0 stays free as the "nothing held" marker.
         /// </summary>
         private int[] Htouch = new int[10];
 
@@ -137,8 +137,8 @@ namespace MO.GamePlay
                     {
                         if(touch)
                         {
-                            // Key numbers 1 to 88 are passed here, while KeyDown and KeyUp pass
-                            // 0-based numbers, so this sweep is offset by one from them.
+                            // Key numbers 1 to 88 are passed here, the same numbers that KeyDown and KeyUp
+                            // pass on.
                             for(int i = 1; i < 89; i++)
                             LoadingPopup.Ins.keyboard.KeyboardOnOff(i, false);
                             touch = false;
@@ -257,18 +257,18 @@ namespace MO.GamePlay
                             // number; both prefixes are six characters, so Substring(6) leaves
                             // just the number, e.g. "White_12" gives 12.
                             Htouch[id] = int.Parse(hit.collider.name.Substring(6, hit.collider.name.Length-6));
-                            KeyDown(Htouch[id]-1);
+                            KeyDown(Htouch[id]);
                         }
                         else if(Htouch[id] != 0)
                         {
-                            KeyUp(Htouch[id]-1);
+                            KeyUp(Htouch[id]);
                             Htouch[id] = 0;
                         }
                     }
 
                     else if(Htouch[id] != 0)
                     {
-                        KeyUp(Htouch[id]-1);
+                        KeyUp(Htouch[id]);
                         Htouch[id] = 0;
                     }
                 }
@@ -319,20 +319,20 @@ namespace MO.GamePlay
                             // Sliding from one key to another releases the old key before pressing
                             // the new one.
                             if(Htouch[id] != 0)
-                                KeyUp(Htouch[id]-1);
+                                KeyUp(Htouch[id]);
 
                             Htouch[id] = no;
-                            KeyDown(Htouch[id]-1);
+                            KeyDown(Htouch[id]);
                         }
                         else if(Htouch[id] != 0)
                         {
-                            KeyUp(Htouch[id]-1);
+                            KeyUp(Htouch[id]);
                             Htouch[id] = 0;
                         }
                     }
                     else if(Htouch[id] != 0)
                     {
-                        KeyUp(Htouch[id]-1);
+                        KeyUp(Htouch[id]);
                         Htouch[id] = 0;
                     }
                 }
@@ -350,7 +350,7 @@ namespace MO.GamePlay
                     {
                         if(Htouch[id] != 0)
                         {
-                            KeyUp(Htouch[id]-1);
+                            KeyUp(Htouch[id]);
                             Htouch[id] = 0;
                         }
                     }

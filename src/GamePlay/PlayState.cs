@@ -56,7 +56,7 @@ namespace MO.GamePlay
             tempTempo = 100 + LoadingPopup.Ins.secectTempo * 10;
             SetTempo();
 
-            if (GM.Ins.musicListMode == GM.MusicListMode.NONE || GM.Ins.musicListMode == GM.MusicListMode.Practice)
+            if (GM.Ins.musicListMode == GM.MusicListMode.Arcade || GM.Ins.musicListMode == GM.MusicListMode.Practice)
             {
                 objStudyState.SetActive(false);
                 musicStateInfo.textTitle.text = GM.Ins.playMusicSelect.musicInfo.title;
@@ -150,7 +150,7 @@ namespace MO.GamePlay
             vocal = !vocal;
             if (vocal)
             {
-                if (GM.Ins.musicListMode == GM.MusicListMode.NONE || GM.Ins.musicListMode == GM.MusicListMode.Practice)
+                if (GM.Ins.musicListMode == GM.MusicListMode.Arcade || GM.Ins.musicListMode == GM.MusicListMode.Practice)
                 {
                     playStateInfo.imgVoice.sprite = GM.Ins.languageImage["Voice_On"];
                 }
@@ -161,7 +161,7 @@ namespace MO.GamePlay
             }
             else
             {
-                if (GM.Ins.musicListMode == GM.MusicListMode.NONE || GM.Ins.musicListMode == GM.MusicListMode.Practice)
+                if (GM.Ins.musicListMode == GM.MusicListMode.Arcade || GM.Ins.musicListMode == GM.MusicListMode.Practice)
                 {
                     playStateInfo.imgVoice.sprite = GM.Ins.languageImage["Voice_Off"];
                 }
@@ -180,7 +180,7 @@ namespace MO.GamePlay
         {
             if (vocal)
             {
-                if (GM.Ins.musicListMode == GM.MusicListMode.NONE || GM.Ins.musicListMode == GM.MusicListMode.Practice)
+                if (GM.Ins.musicListMode == GM.MusicListMode.Arcade || GM.Ins.musicListMode == GM.MusicListMode.Practice)
                 {
                     playStateInfo.imgVoice.sprite = GM.Ins.languageImage["Voice_On"];
                 }
@@ -191,7 +191,7 @@ namespace MO.GamePlay
             }
             else
             {
-                if (GM.Ins.musicListMode == GM.MusicListMode.NONE || GM.Ins.musicListMode == GM.MusicListMode.Practice)
+                if (GM.Ins.musicListMode == GM.MusicListMode.Arcade || GM.Ins.musicListMode == GM.MusicListMode.Practice)
                 {
                     playStateInfo.imgVoice.sprite = GM.Ins.languageImage["Voice_Off"];
                 }
@@ -213,7 +213,7 @@ namespace MO.GamePlay
             tempPlayTimer = (int)(GM.Ins.playMusicSelect.totalPlayTime - timer);
             if (tempTimer != tempPlayTimer && tempPlayTimer >= 0)
             {
-                if (GM.Ins.musicListMode == GM.MusicListMode.NONE || GM.Ins.musicListMode == GM.MusicListMode.Practice)
+                if (GM.Ins.musicListMode == GM.MusicListMode.Arcade || GM.Ins.musicListMode == GM.MusicListMode.Practice)
                 {
                     musicStateInfo.textTimer.text = PlayTimeMMSS(tempPlayTimer);
                 }

@@ -1,15 +1,8 @@
 using System;
-using DarkTonic.MasterAudio;
-using MO.AdTest;
-using MO.enums;
-using MO.Song;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
 using Random = UnityEngine.Random;
-using MO.Lobby.Lottery;
-using MO.PlayerModel.SkillModule;
-using UnityEngine.Purchasing;
 
 namespace MO.Lobby
 {

@@ -4,7 +4,7 @@ using UnityEngine.Events;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using static GM;
+using static MO.GM;
 
 
 namespace MO.Result {
