@@ -16,14 +16,14 @@ namespace MO.Result {
 		public Text textRate;
 		public Text textGrade;
 
-		// Grades by rate of notes hit: 95 and more S, 85 A, 70 B, 50 C, else D; kept as the index.
+		// The rate counts Perfect, Great and Good as hit. Grades by rate: 95 and more S, 85 A, 70 B, 50 C, else D; kept as the index.
 		readonly int[] gradeRate = { 0, 50, 70, 85, 95 };
 		readonly string[] gradeName = { "D", "C", "B", "A", "S" };
 
 		public void Init() {
 			GM.PlayerScoreInfo info = GM.Ins.playScoreInfo;
 			int total = info.i_Perfect + info.i_Great + info.i_Good + info.i_Bad + info.i_Miss;
-			int rate = total == 0 ? 0 : (total - info.i_Miss) * 100 / total;
+			int rate = total == 0 ? 0 : (info.i_Perfect + info.i_Great + info.i_Good) * 100 / total;
 			int grade = 0;
 			for (int i = 0; i < gradeRate.Length; i++) {
 				if (rate >= gradeRate[i]) grade = i;
