@@ -432,6 +432,7 @@ namespace MO
                     {
                         action();
                     }
+                    yield break;
                 }
             }
         }

@@ -29,11 +29,12 @@ namespace MO.Server
             "Difficulty_Easy_Chord_On", "Difficulty_Normal_Chord_On", "Difficulty_Hard_Chord_On",
             "Result_Lesson", "Result_Thompson", "Result_Beyer", "Result_Czerny", "Result_DrumClass",
         };
-        // Study bundles and the pieces they hold (piece IDs are song IDs).
+        // Study bundles and the pieces they hold; RM.BtnGameNext names the next piece "P" or "D" and
+        // the next number.
         static readonly (string instrument, string name, string[] ids)[] StudyBundles =
         {
-            ("piano", "thompson1", new[] { "P0000", "P0001" }),
-            ("drum", "drumclass1", new[] { "D0000", "D0001" }),
+            ("piano", "thompson1", new[] { "P1", "P2", "P3" }),
+            ("drum", "drumclass1", new[] { "D1", "D2", "D3" }),
         };
 
         readonly Dictionary<string, byte[]> generated = new Dictionary<string, byte[]>();
