@@ -28,11 +28,12 @@ namespace MO.GamePlay
         }
 
         /// <summary>
-        /// no is the pad number - 1 (0 to 8).
+        /// no is the pad number - 1 (0 to 8); a MIDI device's note past the pads shows nothing.
         /// </summary>
         public void KeyboardDown(int no)
         {
-            pads[padNo[no]].SetTrigger("Hit");
+            if (no < padNo.Length)
+                pads[padNo[no]].SetTrigger("Hit");
         }
     }
 }

@@ -148,10 +148,13 @@ namespace MO.GamePlay
         }
 
         /// <summary>
-        /// no is the key (1 to 88) or the drum pad (1 to 9).
+        /// no is the key (1 to 88) or the drum pad (1 to 9); a MIDI device's note past the drum's
+        /// pads is not played.
         /// </summary>
         public void NoteKeyDown(int no)
         {
+            if (no > key.Length)
+                return;
             key[no - 1] = true;
             if (!Playing)
                 return;
