@@ -68,7 +68,7 @@ namespace MO.Tests
             Assert.Equal("Result_Thompson", Sprite("AlbumCover"));
             Result(GM.MusicListMode.Study, Piece("P1", "1"), 3, 5, 0);
             LoadingPopup.Ins.StudyFinishLoad();
-            Host.Run(0.5f);
+            Until(() => LoadingPopup.Ins.studyFinishList.studyFinish.Count > 0);
             Assert.Equal(new[] { "P1" }, LoadingPopup.Ins.studyFinishList.studyFinish);
 
             GM.Ins.studyMode = GM.StudyMode.PIANOLESSON;
