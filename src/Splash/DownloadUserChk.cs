@@ -50,8 +50,12 @@ namespace MO.Splash
 
       if ( GM.Ins.init.update_ver > SM.ins.GetUpdateVer )
       {
+        result = null;
         yield return StartCoroutine( new Notice().VerUpdateUrlText( x => result = x ) );
-        SM.ins.msgPopup.SplashMsgPopupOpen( result, null, false );
+        if ( result == null )
+          NetError( "initNetError" );
+        else
+          SM.ins.msgPopup.SplashMsgPopupOpen( result, null, false );
         yield break;
       }
 
