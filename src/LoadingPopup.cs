@@ -432,6 +432,7 @@ namespace MO
                     {
                         action();
                     }
+                    // The action may start the next fade, which then runs on its own.
                     yield break;
                 }
             }

@@ -137,8 +137,7 @@ namespace MO.GamePlay
                     {
                         if(touch)
                         {
-                            // Key numbers 1 to 88 are passed here, the same numbers that KeyDown and KeyUp
-                            // pass on.
+                            // Key numbers 1 to 88, the same numbers that KeyDown and KeyUp pass on.
                             for(int i = 1; i < 89; i++)
                             LoadingPopup.Ins.keyboard.KeyboardOnOff(i, false);
                             touch = false;
