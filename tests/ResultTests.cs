@@ -20,8 +20,18 @@ namespace MO.Tests
             Host.Run(1.5f);
         }
 
-        static MusicInfo Song(string id) => GM.Ins.listMusicInfo.Find(x => x.musicID == id);
+        /// <summary>
+        /// The first piece of Thompson 1 played in the Study mode.
+        /// </summary>
+        static void StudyResult()
+        {
+            GM.Ins.studyMode = GM.StudyMode.THOMPSON1;
+            GM.Ins.selectMusicNo = 1;
+            Result(GM.MusicListMode.Study, Piece("P1", "1"), 3, 5, 0);
+        }
+
         static MusicInfo Piece(string id, string title) => new MusicInfo { musicID = id, title = title, artists = "Thompson" };
+        static MusicInfo Song(string id) => GM.Ins.listMusicInfo.Find(x => x.musicID == id);
         static string Sprite(string name) => Find(name).GetComponent<Image>().sprite.name;
 
         [Fact]
@@ -60,13 +70,11 @@ namespace MO.Tests
         public void StudyAndLessonTitles()
         {
             ToLobby();
-            GM.Ins.studyMode = GM.StudyMode.THOMPSON1;
-            GM.Ins.selectMusicNo = 1;
-            Result(GM.MusicListMode.Study, Piece("P1", "1"), 3, 5, 0);
+            StudyResult();
             Assert.Equal("Chapter - 1", Text("Title"));
             Assert.Equal("Thompson [2]", Text("Artist"));
             Assert.Equal("Result_Thompson", Sprite("AlbumCover"));
-            Result(GM.MusicListMode.Study, Piece("P1", "1"), 3, 5, 0);
+            StudyResult();
             LoadingPopup.Ins.StudyFinishLoad();
             Until(() => LoadingPopup.Ins.studyFinishList.studyFinish.Count > 0);
             Assert.Equal(new[] { "P1" }, LoadingPopup.Ins.studyFinishList.studyFinish);
@@ -81,19 +89,17 @@ namespace MO.Tests
         public void NextButtonOnlyWithFreePassAndNextPieceLoaded()
         {
             ToLobby();
-            GM.Ins.studyMode = GM.StudyMode.THOMPSON1;
-            GM.Ins.selectMusicNo = 1;
-            Result(GM.MusicListMode.Study, Piece("P1", "1"), 3, 5, 0);
+            StudyResult();
             Assert.False(RM.ins.objBtnNext.activeSelf);
 
             GM.Ins.account.manager = true;
-            Result(GM.MusicListMode.Study, Piece("P1", "1"), 3, 5, 0);
+            StudyResult();
             Assert.True(RM.ins.objBtnNext.activeSelf);
             GM.Ins.account.manager = false;
 
             server.RecordPurchase(PlayerPrefs.GetString("ACCOUNT_Key"), "piano");
             Run(new DB().IEServerMOInAppUpdate(30, x => { }));
-            Result(GM.MusicListMode.Study, Piece("P1", "1"), 3, 5, 0);
+            StudyResult();
             Assert.True(RM.ins.objBtnNext.activeSelf);
 
             Click("RM", "BtnGameNext");
