@@ -75,8 +75,11 @@ namespace MO.Example
                         break;
                     case "wait":
                         return double.Parse(word[1]);
+                    case "slide":
+                        Find(word[1]).GetComponent<Slider>().value = float.Parse(word[2]);
+                        break;
                     case "play":
-                        Play(word[1], int.Parse(word[2]), word.Length > 3 ? word[3] : "Arcade");
+                        Play(word[1], int.Parse(word[2]), word.Length > 3 ? word[3] : "Arcade", word.Length > 4 ? word[4] : null);
                         break;
                     case "show":
                         Show();
@@ -102,22 +105,39 @@ namespace MO.Example
         }
 
         /// <summary>
-        /// What the Lobby's song list would do: picks a song the account owns, loads it and enters
-        /// the game scene.
+        /// What the Lobby's lists would do: picks an owned song at one of its difficulties, or a
+        /// study or lesson piece of a book (by default the first study book, or the instrument's
+        /// lessons), then loads it behind the loading screen, whose close button stops the download,
+        /// and enters the game scene.
         /// </summary>
-        public static void Play(string musicID, int difficulty, string mode)
+        public static void Play(string musicID, int difficulty, string mode, string book = null)
         {
-            if (!GM.Ins.listAccountMusic.Exists(x => x.musicID == musicID))
+            GM.MusicListMode listMode = (GM.MusicListMode)Enum.Parse(typeof(GM.MusicListMode), mode, true);
+            bool piece = listMode == GM.MusicListMode.Study || listMode == GM.MusicListMode.StudyPractice || listMode == GM.MusicListMode.Lesson;
+            MusicInfo song = GM.Ins.listMusicInfo.Find(x => x.musicID == musicID);
+            if (!piece && !GM.Ins.listAccountMusic.Exists(x => x.musicID == musicID))
                 throw new ArgumentException("the account does not own " + musicID);
-            GM.Ins.playMusicSelect.musicInfo = GM.Ins.listMusicInfo.Find(x => x.musicID == musicID);
+            if (piece ? difficulty < (GM.Ins.app ? 1 : 3) || difficulty > (GM.Ins.app ? 11 : 6)
+                : difficulty < 1 || difficulty > song.level.Length || song.level[difficulty - 1] <= 0)
+                throw new ArgumentException(musicID + " has no difficulty " + difficulty);
+            if (piece)
+            {
+                GM.Ins.studyMode = book != null ? (GM.StudyMode)Enum.Parse(typeof(GM.StudyMode), book, true)
+                    : listMode == GM.MusicListMode.Lesson ? (GM.Ins.app ? GM.StudyMode.PIANOLESSON : GM.StudyMode.DRUMLESSON)
+                    : GM.Ins.app ? GM.StudyMode.THOMPSON1 : GM.StudyMode.DRUMCLASS1;
+                GM.Ins.selectMusicNo = int.Parse(musicID.Substring(musicID.IndexOfAny("0123456789".ToCharArray())));
+                song = new MusicInfo { musicID = musicID, title = GM.Ins.selectMusicNo.ToString() };
+            }
+            GM.Ins.playMusicSelect.musicInfo = song;
             GM.Ins.playMusicSelect.noteDifficulty = difficulty;
-            GM.Ins.musicListMode = (GM.MusicListMode)Enum.Parse(typeof(GM.MusicListMode), mode, true);
-            new MusicAssetFileLoad(LoadingPopup.Ins, result =>
+            GM.Ins.musicListMode = listMode;
+            MusicAssetFileLoad load = new MusicAssetFileLoad(LoadingPopup.Ins);
+            LoadingPopup.Ins.FadeInOut(false, () => load.AssetFileLoadStart(result =>
             {
                 Console.WriteLine("song data: " + result);
                 if (result == "MusicData Succesfully")
                     UnityEngine.SceneManagement.SceneManager.LoadScene(GM.Ins.app ? "PianoGamePlay" : "DrumGamePlay");
-            }, LoadingPopup.Ins.Download, LoadingPopup.Ins.CloseButtonActive);
+            }, LoadingPopup.Ins.Download, LoadingPopup.Ins.CloseButtonActive), () => load.MusicAssetStop(LoadingPopup.Ins.Download));
         }
 
         /// <summary>

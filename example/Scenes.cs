@@ -236,6 +236,8 @@ namespace MO.Example
             {
                 pm.gameSetting.sliderSound[i] = Add<Slider>("Slider" + i, pm.gameSetting.transform);
                 pm.gameSetting.sliderSound[i].maxValue = 100;
+                int no = i;
+                pm.gameSetting.sliderSound[i].onValueChanged.AddListener(value => pm.gameSetting.SliderSoundChage(no));
             }
 
             Pause pause = Add<Pause>("Pause", canvas, new Vector2(2500, 0));
@@ -261,6 +263,7 @@ namespace MO.Example
             rm.musicStateInfo.textArtist = Label("Artist", canvas);
             rm.musicStateInfo.imgDifficulty = Add<Image>("Difficulty", canvas);
             rm.objBtnNext = Label("Next", canvas, null, "Next").gameObject;
+            rm.objBtnNext.AddComponent<NextButton>();
             Label("ResultTitle", canvas, "result");
             Camera("UICamera", false);
 
@@ -276,5 +279,14 @@ namespace MO.Example
             result.textRate = texts[7];
             result.textGrade = texts[8];
         }
+    }
+
+    /// <summary>
+    /// The Result scene's Next button: its click runs RM.BtnGameNext, as the button's On Click does,
+    /// so it can be clicked only while RM shows it.
+    /// </summary>
+    public class NextButton : MonoBehaviour
+    {
+        public void BtnGameNext() => RM.ins.BtnGameNext();
     }
 }

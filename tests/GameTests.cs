@@ -101,25 +101,27 @@ namespace MO.Tests
         }
 
         [Fact]
-        public void DownloadStoppedWithMusicAssetStop()
+        public void DownloadStoppedWithTheLoadingCloseButton()
         {
             ToLobby();
             using TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
             silent.Start();
             Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port);
-            GM.Ins.playMusicSelect.musicInfo = GM.Ins.listMusicInfo[0];
-            GM.Ins.playMusicSelect.noteDifficulty = 3;
-            string result = null;
-            bool? closeActive = null;
-            float download = -1;
-            MusicAssetFileLoad load = new MusicAssetFileLoad(LoadingPopup.Ins, x => result = x, (a, b) => download = a ? b : 0, a => closeActive = a);
+            MO.Example.Program.Play("P0000", 3, "Arcade");
+            Until(() => LoadingPopup.Ins.imgClose.gameObject.activeSelf);
+            Click("DontObject", "BtnFadeInOutClose");
             Host.Run(0.2f);
-            Assert.True(closeActive);
-            load.MusicAssetStop((a, b) => download = -2);
-            Host.Run(0.2f);
-            Assert.False(closeActive);
-            Assert.Equal(0, download);
-            Assert.Null(result);
+            Assert.False(LoadingPopup.Ins.imgClose.gameObject.activeSelf);
+            Assert.Equal("Lobby", Host.SceneName);
+        }
+
+        [Fact]
+        public void LessonPieceLoadedFromItsOwnBundle()
+        {
+            ToLobby();
+            Play("LE002", 3, "Lesson");
+            Assert.Single(GM.Ins.playerMusicData.noteTrack[39]);
+            Assert.Equal(" [2]", Text("StudyTitle"));
         }
 
         [Fact]
@@ -308,14 +310,14 @@ namespace MO.Tests
             Click("Pause", "BtnSetting");
             Assert.True(Shown("Setting"));
             pm.gameSetting.sliderSound[0].value = 30;
-            Click("Setting", "SliderSoundChage", 0);
             Assert.Equal("30", Text("Master"));
             Scenes.audioMixer.GetFloat("Master", out float master);
             Assert.Equal(GM.Ins.MixerSoundVolumeSetting(30), master);
             pm.gameSetting.SettingSave();
             Assert.Equal(30, PlayerPrefs.GetInt("SoundSetting_0"));
-            pm.gameSetting.BtnDefault(false);
-            Assert.Equal(45, pm.gameSetting.sliderSound[0].value);
+            Click("Setting", "BtnDefault", false);
+            Assert.Equal("45", Text("Master"));
+            Assert.Equal(45, GM.Ins.SoundVolume[0]);
             Assert.Equal(60, pm.gameSetting.sliderSound[1].value);
             pm.gameSetting.BtnDefault(true);
             Assert.Equal(60, pm.gameSetting.sliderSound[0].value);

@@ -51,19 +51,21 @@ namespace MO.Tests
             Until(() => server.PlayCount("P0000") == 1);
         }
 
+        // A new account's first results, at a chord difficulty (9).
         [Fact]
         public void NewBestKeptAndSentLowerScoreNot()
         {
             ToLobby();
-            Result(GM.MusicListMode.Arcade, Song("P0001"), 3, 4, 1);
-            Result(GM.MusicListMode.Arcade, Song("P0001"), 3, 1, 4);
+            Result(GM.MusicListMode.Arcade, Song("P0001"), 9, 4, 1);
+            Assert.Equal("4000", Text("Score"));
+            Result(GM.MusicListMode.Arcade, Song("P0001"), 9, 1, 4);
             AccountMusic kept = GM.Ins.listAccountMusic.Find(x => x.musicID == "P0001");
-            Assert.Equal(4000, kept.difficulty_score[2]);
-            Assert.Equal(80, kept.difficulty_rate[2]);
+            Assert.Equal(4000, kept.difficulty_score[8]);
+            Assert.Equal(80, kept.difficulty_rate[8]);
             Assert.Contains("4000", PlayerPrefs.GetString("ACCOUNTMUSICLIST_PIANO_SAVE"));
             Run(new DB().IEServerMOAccountMusicList(x => { }));
             kept = GM.Ins.listAccountMusic.Find(x => x.musicID == "P0001");
-            Assert.Equal(new[] { 4000, 2, 4, 80 }, new[] { kept.difficulty_score[2], kept.difficulty_grade[2], kept.difficulty_combo[2], kept.difficulty_rate[2] });
+            Assert.Equal(new[] { 4000, 2, 4, 80 }, new[] { kept.difficulty_score[8], kept.difficulty_grade[8], kept.difficulty_combo[8], kept.difficulty_rate[8] });
         }
 
         [Fact]
@@ -102,7 +104,7 @@ namespace MO.Tests
             StudyResult();
             Assert.True(RM.ins.objBtnNext.activeSelf);
 
-            Click("RM", "BtnGameNext");
+            Click("Next", "BtnGameNext");
             Until(() => Host.SceneName == "PianoGamePlay");
             Assert.Equal("P2", GM.Ins.playMusicSelect.musicInfo.musicID);
             Assert.Equal("2", GM.Ins.playMusicSelect.musicInfo.title);

@@ -1,6 +1,6 @@
 // Stand-in for the game's web server: the data folder. data/db holds the server's tables
 // (init lines, song lists, shop items, language texts, tips); data/MO is served as is; the
-// repetitive bundle contents (language packs, song, study and pre-listening bundles) are built
+// repetitive bundle contents (language packs, song, study, lesson and pre-listening bundles) are built
 // in memory at start from data/templates and the song lists, and served as if they were files.
 namespace MO.Server
 {
@@ -87,6 +87,13 @@ namespace MO.Server
                 foreach (var study in StudyBundles.Where(s => s.instrument == inst))
                     foreach (string id in study.ids)
                         AddSong($"MO/MusicData/{Cap(inst)}/Study/{study.name}.{inst}.p/", id, inst, notes, lyrics, png);
+                // Lesson pieces, one bundle each, a few a language, numbered as RM.BtnGameNext counts them.
+                foreach (string lang in languages)
+                    for (int n = 1; n <= 3; n++)
+                    {
+                        string id = "L" + lang.ToUpper() + n.ToString("000");
+                        AddSong($"MO/MusicData/{Cap(inst)}/Lesson/{id.ToLower()}.{inst}.p/", id, inst, notes, lyrics, png);
+                    }
             }
         }
 

@@ -108,6 +108,8 @@ namespace MO.Server
                     return "success|Succesfully Created User!";
 
                 case "logout":
+                    if (acc == null) return "success|no account";
+                    acc.Device = null;
                     return "success|Succesfully Logout!";
 
                 case "AccountInApp":
