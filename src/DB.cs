@@ -814,8 +814,8 @@ namespace MO
 
                                 for (int i = 0; i < 2; i++)
                                 {
-                                    if (GM.Ins.app) GM.Ins.listAccountMusic.Add(new AccountMusic("P000" + i, new int[] { 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0 }, new int[] { 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0 }, new int[] { 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0 }, new int[] { 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0 }));
-                                    else GM.Ins.listAccountMusic.Add(new AccountMusic("D000" + i, new int[] { 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0 }, new int[] { 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0 }, new int[] { 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0 }, new int[] { 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0 }));
+                                    if (GM.Ins.app) GM.Ins.listAccountMusic.Add(new AccountMusic("P000" + i, new int[11], new int[11], new int[11], new int[11]));
+                                    else GM.Ins.listAccountMusic.Add(new AccountMusic("D000" + i, new int[11], new int[11], new int[11], new int[11]));
                                 }
                             }
                             else
