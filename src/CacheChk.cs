@@ -30,7 +30,10 @@ namespace MO
 			{
 				PlayerPrefs.DeleteAll();
 				Caching.ClearCache();
-				folder.MoveTo (directoryPath.Insert(directoryPath.Length - 1, "1").ToString ());
+				string doneFolder = directoryPath.Insert(directoryPath.Length - 1, "1").ToString ();
+				if (Directory.Exists (doneFolder))
+					Directory.Delete (doneFolder, true);
+				folder.MoveTo (doneFolder);
 			}
 		}
 
@@ -47,15 +50,9 @@ namespace MO
 			using (UnityWebRequest www = UnityWebRequest.Post (stringBuilder.ToString (), formData)) {
 				www.chunkedTransfer = false;
 				yield return www.SendWebRequest ();
-				float tempTimer = 0;
 				if (www.isNetworkError || www.isHttpError) {
-					tempTimer = tempTimer + Time.deltaTime;
-					if (tempTimer > 15) {
-						action.Invoke ("initNetError");
-						yield break;
-					} else {
-						yield break;
-					}
+					action.Invoke ("initNetError");
+					yield break;
 				} else {
 					try{
 						string[] msg = www.downloadHandler.text.Split ('\n');
@@ -89,6 +86,8 @@ namespace MO
 							} else {
 								action.Invoke ("initNetError");
 							}
+						} else {
+							action.Invoke ("initNetError");
 						}
 					}catch{
 						action.Invoke ("initNetError");
@@ -175,15 +174,9 @@ namespace MO
 			using (UnityWebRequest www = UnityWebRequest.Post (stringBuilder.ToString (), frm)) {
 				www.chunkedTransfer = false;
 				yield return www.SendWebRequest ();
-				float tempTimer = 0;
 				if (www.isNetworkError || www.isHttpError) {
-					tempTimer = tempTimer + Time.deltaTime;
-					if (tempTimer > 15) {
-						action.Invoke ("langTextNetError");
-						yield break;
-					} else {
-						yield break;
-					}
+					action.Invoke ("langTextNetError");
+					yield break;
 				} else {
 					try{
 						string[] msg = www.downloadHandler.text.Split ('\n');
@@ -209,6 +202,8 @@ namespace MO
 							} else {
 								action.Invoke ("langTextNetError");
 							}
+						} else {
+							action.Invoke ("langTextNetError");
 						}
 					}catch{
 						action.Invoke ("langTextNetError");

@@ -58,7 +58,7 @@ namespace MO
                                 #region AccountKey
                                 PlayerPrefs.SetString("ACCOUNT_Key", words[2].Trim());
                                 PlayerPrefs.SetString("ACCOUNT_ID", id);
-                                PlayerPrefs.SetString("ACCOUNT_PW", pw);
+                                PlayerPrefs.SetString("ACCOUNT_PW", Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(id + "|" + pw))));
                                 PlayerPrefs.SetString("ACCOUNT_Instrument", GM.Ins.app ? "piano" : "drum");
                                 #endregion
 
@@ -1212,6 +1212,8 @@ namespace MO
             else
                 jsonString_INIT = PlayerPrefs.GetString("INIT_DRUM_SAVE");
 
+            // Nothing saved yet: the init values stay as they are.
+            if (string.IsNullOrEmpty(jsonString_INIT)) return;
             string[] init_ver = jsonString_INIT.Split('|');
 
             GM.Ins.init.scene_ver = byte.Parse(init_ver[0]);

@@ -56,6 +56,7 @@ namespace MO
         private bool fadeStart;                     // 화면 페이드 진행여부
         private float timer;                        // 타이머
         private UnityAction fadeClose;              // 화면페이드 완료후 액션
+        private Coroutine fadeRoutine;              // the fade running now; a new fade replaces it
 
         // Awake
         private void Awake()
@@ -78,7 +79,7 @@ namespace MO
             }
             else
             {
-                Destroy(this);
+                Destroy(gameObject);
             }
         }
 
@@ -401,7 +402,8 @@ namespace MO
             imgBackground.color = color;
             LoadingActive(true);
             fadeStart = true;
-            StartCoroutine(FadeInOut(fade, action));
+            if (fadeRoutine != null) StopCoroutine(fadeRoutine);
+            fadeRoutine = StartCoroutine(FadeInOut(fade, action));
         }
 
         private IEnumerator FadeInOut(bool fade, UnityAction action)

@@ -37,11 +37,16 @@ namespace MO
                     int noteNo = 0;
 
                     status = msg.status;
+                    // A drum's notes go through the text entry point, which maps them onto pads.
+                    if (!GM.Ins.app)
+                    {
+                        MidiIOSMessageNoteOnOff("0|" + status + "|" + msg.data1 + "|" + msg.data2);
+                        continue;
+                    }
                     switch (status)
                     {
                         case 0x90: // note on
                         case 0x95:
-                        case 0x85:
                         case 0x9F:
                             // Outside play, practice, study practice and lesson, the message is
                             // skipped with continue, and the rest of the queue is still drained
@@ -67,6 +72,7 @@ namespace MO
                         // Note-off is passed on whatever the play state, so keys held when play
                         // stops are still released.
                         case 0x80: // note off
+                        case 0x85:
                         case 0x8F:
                             noteNo = msg.data1 - 20;
                             if (noteNo < 1 || noteNo > 88) return;
@@ -260,7 +266,6 @@ namespace MO
                     {
                         case 0x90: // note on
                         case 0x95:
-                        case 0x85:
                         case 0x9F:
                             // Here break, not continue, ends the switch when play is inactive, so
                             // the message is simply dropped.
@@ -277,6 +282,7 @@ namespace MO
                             }
                             break;
                         case 0x80: // note off
+                        case 0x85:
                         case 0x8F:
                             noteNo = int.Parse(sTmp[2].Trim()) - 20;
                             data2 = int.Parse(sTmp[3].Trim());
@@ -287,9 +293,8 @@ namespace MO
                 }
                 else
                 {
-                    // The drum path checks only velocity and note number, not the status byte, so
-                    // any status with velocity above 3 counts as a hit.
-                    if (data2 <= 3) return;
+                    // Only a note-on, of any channel, with velocity above 3 counts as a hit.
+                    if (data2 <= 3 || (int.Parse(sTmp[1].Trim()) & 0xF0) != 0x90) return;
                     if (PM.ins.gamePlayState == PM.GamePlayState.PLAY || GM.Ins.musicListMode == GM.MusicListMode.Practice || GM.Ins.musicListMode == GM.MusicListMode.StudyPractice || GM.Ins.musicListMode == GM.MusicListMode.Lesson)
                     {
                         int noteNo = 10;

@@ -149,7 +149,10 @@ namespace MO {
                 yield return wData.SendWebRequest();
 
                 if (!wData.isNetworkError && !wData.isHttpError) {
-                    DataCallback(wData.downloadHandler.text);
+                    if (!DataCallback(wData.downloadHandler.text)) yield break;
+                } else {
+                    action("e1");
+                    yield break;
                 }
             }
 
@@ -175,6 +178,7 @@ namespace MO {
                     for (int i = 0; i < length; i++) {
                         string s = Split[i].Trim();
                         string[] dataSplit = s.Split('|');
+                        if (dataSplit.Length < 2) continue;
 
                         string inputS = iso2.GetString(Encoding.Convert(iso, iso2, iso.GetBytes(dataSplit[0].Trim()))).Replace("?", "");
                         GM.Ins.playerMusicData.musicDataLyricsTime[i] = float.Parse(inputS);
@@ -332,6 +336,10 @@ namespace MO {
                     yield break;
                 } else {
                     assetBundle = DownloadHandlerAssetBundle.GetContent(wFile);
+                    if (assetBundle == null) {
+                        action("eb0");
+                        yield break;
+                    }
 
                     sb.Clear();
                     sb.Append(GM.Ins.playMusicSelect.musicInfo.musicID);
@@ -378,7 +386,7 @@ namespace MO {
                     yield return assetBundleRequestFile;
 
                     TextAsset text = assetBundleRequestFile.asset as TextAsset;
-                    if (string.IsNullOrEmpty(text.text)) {
+                    if (text == null || string.IsNullOrEmpty(text.text)) {
                         action("eb2");
                         assetBundle.Unload(false);
                         assetBundle = null;
@@ -400,7 +408,7 @@ namespace MO {
                     assetBundleRequestFile = assetBundle.LoadAssetAsync<TextAsset>(sb.ToString());
                     yield return assetBundleRequestFile;
                     text = assetBundleRequestFile.asset as TextAsset;
-                    string[] Split = text.text.Split('\n');
+                    string[] Split = text == null ? new string[0] : text.text.Split('\n');
                     int length = Split.Length;
                     GM.Ins.playerMusicData.musicDataLyricsTime = new float[length];
                     GM.Ins.playerMusicData.musicDataLyrics = new string[length];
@@ -499,6 +507,7 @@ namespace MO {
                     return false;
                 }
 
+                tempNoteClass = new List<NoteClass>();
                 try {
                     dataStr = pureData[2].Trim().Split('\n'); //노드 데이터
                     int dataCount = dataStr.Length;

@@ -42,6 +42,10 @@ namespace MO {
 				}
 				else {
 					AssetBundle assetBundle = DownloadHandlerAssetBundle.GetContent(www);
+					if (assetBundle == null) {
+						action("e1");
+						yield break;
+					}
 
 					sb.Clear();
 					sb.Append(id);

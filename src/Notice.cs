@@ -64,6 +64,8 @@ namespace MO {
 
 				if (www.isNetworkError || www.isHttpError) {
 					Debug.Log(www.error);
+					if (action != null)
+						action(0);
 				}
 				else {
 					Texture2D b = DownloadHandlerTexture.GetContent(www);

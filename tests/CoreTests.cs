@@ -64,6 +64,13 @@ namespace MO.Tests
             Assert.False(Directory.Exists(folder));
             Assert.True(Directory.Exists(folder + "1"));
 
+            // The marker again, with the renamed folder of the last time still there.
+            Directory.CreateDirectory(folder);
+            PlayerPrefs.SetString("ACCOUNT_Key", "K");
+            new CacheChk().DirectoryCacheChk();
+            Assert.False(PlayerPrefs.HasKey("ACCOUNT_Key"));
+            Assert.False(Directory.Exists(folder));
+
             // No folder: nothing done.
             PlayerPrefs.SetString("ACCOUNT_Key", "K");
             new CacheChk().DirectoryCacheChk();

@@ -75,7 +75,7 @@ namespace MO.Tests
             string folder = dir + "/Data/P0001/";
             Directory.CreateDirectory(folder + "P0001_n");
             File.WriteAllText(folder + "P0001_n.txt", "8|0.5|0|2|2=0|4|8=\n10|1.5|0|0\n10|2.5|0.5|0");
-            File.WriteAllText(folder + "P0001_ml.txt", "1.0|la");
+            File.WriteAllText(folder + "P0001_ml.txt", "1.0|la\n\nchorus");
             File.WriteAllText(folder + "P0001.ogg", "");
             File.Copy(MO.Server.GameServer.DefaultDataDir + "/templates/blank.png", folder + "P0001_n/P0001_n_1.png");
             Assert.Equal("MusicData Succesfully", Load("P0001", 4));
@@ -86,8 +86,27 @@ namespace MO.Tests
             Assert.NotNull(GM.Ins.playerMusicData.musicDataMR);
             Assert.Single(GM.Ins.playerMusicData.musicDataNoteSprite);
 
+            // The same loader a second time reads the notes anew.
+            MusicAssetFileLoad load = new MusicAssetFileLoad(LoadingPopup.Ins);
+            for (int i = 0; i < 2; i++)
+            {
+                string result = null;
+                load.AssetFileLoadStart(x => result = x, (a, b) => { }, a => { });
+                Until(() => result != null);
+                Assert.Equal(2, GM.Ins.playerMusicData.noteTrack[9].Length);
+            }
+
             File.WriteAllText(folder + "P0001_n.txt", "broken");
-            Assert.Contains("e1", Load("P0001", 4, true));
+            Assert.Equal("e1;", Load("P0001", 4, true));
+            File.Delete(folder + "P0001_n.txt");
+            Assert.Equal("e1;", Load("P0001", 4, true));
+        }
+
+        [Fact]
+        public void BundleWithoutTheDifficultyRefused()
+        {
+            ToLobby(false);
+            Assert.Equal("eb2", Load("D0000", 1));
         }
 
         static string Load(string id, int difficulty, bool all = false)
@@ -97,6 +116,8 @@ namespace MO.Tests
             GM.Ins.playMusicSelect.noteDifficulty = difficulty;
             new MusicAssetFileLoad(LoadingPopup.Ins, x => result += x + ";", (a, b) => { }, a => { });
             Until(() => result.Contains("MusicData Succesfully") || result.Contains("e"));
+            if (all)
+                Host.Run(0.5f);
             return all ? result : result.TrimEnd(';');
         }
 
@@ -165,6 +186,11 @@ namespace MO.Tests
             Click("GamePlay", "MidiMessageNoteOn", "0|144");
             Click("GamePlay", "MidiMessageNoteOn", "0|144|62|2");
             Assert.Equal(Color.white, Find("White_42").GetComponent<SpriteRenderer>().color);
+            // Channel 6: 0x95 presses, 0x85 releases whatever its velocity.
+            Click("GamePlay", "MidiIOSMessageNoteOnOff", "0|149|62|100");
+            Assert.Equal(Color.gray, Find("White_42").GetComponent<SpriteRenderer>().color);
+            Click("GamePlay", "MidiIOSMessageNoteOnOff", "0|133|62|64");
+            Assert.Equal(Color.white, Find("White_42").GetComponent<SpriteRenderer>().color);
         }
 
         [Fact]
@@ -178,6 +204,7 @@ namespace MO.Tests
             Assert.Equal(1, Score.i_Perfect);
             Click("GamePlay", "MidiMessageNoteOn", "0|153|60|100");
             Click("GamePlay", "MidiMessageNoteOn", "0|153|36|3");
+            Click("GamePlay", "MidiIOSMessageNoteOnOff", "0|137|36|100");
             Assert.Null(Find("Kick").GetComponent<Animator>().lastTrigger);
         }
 
@@ -240,6 +267,7 @@ namespace MO.Tests
                 Click("PlayState", "BtnTempoUp");
             Assert.Equal(120, GM.Ins.playMusicSelect.tempoNo);
             Assert.Equal(4, PlayerPrefs.GetInt("PlayTempo"));
+            Assert.Equal("x1.2", Text("Tempo"));
             Assert.Equal(1.2f, pm.playSound.audioSourceMR.pitch, 3);
             float start = Clock;
             Host.Run(1);
@@ -248,6 +276,7 @@ namespace MO.Tests
                 Click("PlayState", "BtnTempoDown");
             Assert.Equal(75, GM.Ins.playMusicSelect.tempoNo);
             Assert.Equal(-5, LoadingPopup.Ins.secectTempo);
+            Assert.Equal("x0.75", Text("Tempo"));
             Scenes.audioMixer.GetFloat("Pitch", out float pitch);
             Assert.Equal(1 / 0.75f, pitch, 3);
         }

@@ -65,6 +65,10 @@ namespace MO.Tests
             Host.Frame(1 / 60f);
             Assert.Equal(Color.white, Key(40));
             Assert.Equal(Color.white, Key(42));
+            // Channel 6: 0x95 presses, 0x85 releases whatever its velocity.
+            Send(0x95, 62, 100, 0x85, 62, 64);
+            Host.Frame(1 / 60f);
+            Assert.Equal(Color.white, Key(42));
         }
 
         [Fact]
@@ -73,10 +77,14 @@ namespace MO.Tests
             ToLobby(false);
             Play("D0000", 3);
             Until(() => Clock >= 3.0f);
-            Send(0x90, 24, 100);
+            // General MIDI drum notes on channel 10: 38 the snare, 36 the kick.
+            Send(0x99, 38, 100);
             Host.Frame(1 / 60f);
             Assert.Equal("Hit", Find("Snare").GetComponent<Animator>().lastTrigger);
             Assert.Equal(1, GM.Ins.playScoreInfo.i_Perfect);
+            Send(0x99, 36, 100);
+            Host.Frame(1 / 60f);
+            Assert.Equal("Hit", Find("Kick").GetComponent<Animator>().lastTrigger);
         }
 
         [Fact]

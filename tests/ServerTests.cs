@@ -44,6 +44,7 @@ namespace MO.Tests
             Assert.Equal("Success", Ask(a => db.IEServerMOLogin("amy", "pw", a)));
             Assert.Matches("^[A-Z][0-9]{15}$", Key);
             Assert.Equal(("amy", "piano"), (PlayerPrefs.GetString("ACCOUNT_ID"), PlayerPrefs.GetString("ACCOUNT_Instrument")));
+            Assert.NotEqual("pw", PlayerPrefs.GetString("ACCOUNT_PW"));
             Run(db.IEServerMOLogout(Key));
         }
 
@@ -256,6 +257,10 @@ namespace MO.Tests
             Assert.Equal("initSuccess", Ask(new CacheChk().CacheChkInit));
             Assert.Equal(18, GM.Ins.init.update_ver);
             Assert.False(PlayerPrefs.HasKey("ACCOUNT_Key"));
+
+            // A reply without the success line is a failure, not silence.
+            server.SetIni("drum", 0, "busy");
+            Assert.Equal("initNetError", Ask(new CacheChk().CacheChkInit));
         }
 
         [Fact]
@@ -307,7 +312,7 @@ namespace MO.Tests
             Image img = new GameObject("Img").AddComponent<Image>();
             int shown = -1;
             Run(notice.NoticeImg("MOPNotice_9_", img, x => shown = x));
-            Assert.Equal(-1, shown);
+            Assert.Equal(0, shown);
             Assert.Null(img.sprite);
             Run(notice.NoticeImg("MOPNotice_1_", img, x => shown = x));
             Assert.Equal(1, shown);
@@ -387,6 +392,11 @@ namespace MO.Tests
             Init init = GM.Ins.init;
             Assert.Equal(new byte[] { 7, 15, 2 }, new[] { init.scene_ver, init.update_ver, init.system });
             Assert.Equal(Enumerable.Repeat((byte)1, 19), init.study_ver);
+
+            // Nothing saved for the drum: the values stay.
+            GM.Ins.app = false;
+            db.AccountMusicListJsonLoad();
+            Assert.Equal(7, GM.Ins.init.scene_ver);
         }
 
         [Fact]
@@ -400,6 +410,8 @@ namespace MO.Tests
             Assert.Equal("NetError", Ask(db.IEServerMOMusicList));
             Assert.Equal("e4", Ask(db.IEServerMOAccountMusicBasicAdd));
             Assert.Equal("Error4", Ask(a => db.IEServerMOAccountMusicAdd("P0002", a)));
+            Assert.Equal("initNetError", Ask(new CacheChk().CacheChkInit));
+            Assert.Equal("langTextNetError", Ask(new CacheChk().LanguageTextLoad));
         }
     }
 }

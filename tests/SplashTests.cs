@@ -248,6 +248,18 @@ namespace MO.Tests
         }
 
         [Fact]
+        public void MoreNoticesThanSavedSlots()
+        {
+            server.SetIni("piano", GameServer.IniNotices, "5");
+            ToNotice();
+            for (int i = 0; i < 4; i++)
+                Click("MsgPopup", "SplashNoticsClose");
+            Click("MsgPopup", "NoticsChk");
+            Until(() => Host.SceneName == "Lobby");
+            Assert.Equal("0|0|0|0|1", PlayerPrefs.GetString("NoticsChk_new"));
+        }
+
+        [Fact]
         public void MsgPopupRunsOnlyItsOwnAction()
         {
             Start();
@@ -372,6 +384,21 @@ namespace MO.Tests
             Assert.Equal(0, closed);
             Click("DontObject", "BtnFadeInOutClose");
             Assert.Equal((1, 1), (done, closed));
+
+            // A new fade replaces a running one: only its action runs, after its whole second.
+            popup.FadeInOut(false, () => done += 10);
+            Host.Run(0.5f);
+            popup.FadeInOut(true, () => done += 100);
+            Host.Run(0.7f);
+            Assert.Equal(1, done);
+            Host.Run(0.5f);
+            Assert.Equal(101, done);
+
+            // A second popup, as a scene holding another copy makes, goes whole.
+            Scenes.LoadingPopupObject();
+            Host.Run(0.1f);
+            Assert.Null(Find("LoadingPopup"));
+            Assert.Same(popup, LoadingPopup.Ins);
         }
 
         [Fact]

@@ -178,8 +178,7 @@ namespace MO.GamePlay
                         dy = vec.y - delta[touchId].y ;
                     }
 
-                    // Canceled and Stationary phases fire no event, so a canceled touch gets no
-                    // "end" and its key is cleared only when all fingers lift.
+                    // Stationary phases fire no event; a canceled touch ends as a lifted one does.
                     if(touch.phase == TouchPhase.Began)
                     {
                         switch(touchId)
@@ -213,7 +212,7 @@ namespace MO.GamePlay
                             case 9: if(move9 != null) move9("move", touchId, x, y, dx, dy); break;
                         }
                     }
-                    else if(touch.phase == TouchPhase.Ended)
+                    else if(touch.phase == TouchPhase.Ended || touch.phase == TouchPhase.Canceled)
                     {
                         switch(touchId)
                         {

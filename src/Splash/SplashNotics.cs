@@ -58,8 +58,8 @@ namespace MO.Splash
     }
 
     /// <summary>
-    /// Dates and flags are pipe-separated lists of four slots, one per notice. The defaults hold
-    /// four entries, so they cover at most four notices.
+    /// Dates and flags are pipe-separated lists of slots, one per notice. The defaults hold four
+    /// entries; NoticsDate adds a slot for each notice past them.
     /// </summary>
     void TutorialChk()
     {
@@ -142,7 +142,7 @@ namespace MO.Splash
     {}
     /// <summary>
     /// Steps through the notices recursively, one per call, and skips any that were dismissed
-    /// within the hide window. Once the count is reached, it saves all four slots and starts
+    /// within the hide window. Once the count is reached, it saves all the slots and starts
     /// loading.
     /// </summary>
     void NoticsOpen()
@@ -157,8 +157,8 @@ namespace MO.Splash
       }
       else
       {
-        PlayerPrefs.SetString("NoticsDate_new", strDate[0] + "|" + strDate[1] + "|" + strDate[2] + "|" + strDate[3]);
-        PlayerPrefs.SetString("NoticsChk_new", strChk[0] + "|" + strChk[1] + "|" + strChk[2] + "|" + strChk[3]);
+        PlayerPrefs.SetString("NoticsDate_new", string.Join("|", strDate));
+        PlayerPrefs.SetString("NoticsChk_new", string.Join("|", strChk));
 
         rectNotics.anchoredPosition = v2NoticsPos;
         // After the notices the button needs tutorial greater than 1, but after the tutorial
@@ -182,6 +182,17 @@ namespace MO.Splash
     /// </summary>
     bool NoticsDate( int no )
     {
+      // A notice past the saved slots gets a new one, shown and dated as the defaults are.
+      if ( no >= strChk.Length )
+      {
+        Array.Resize( ref strChk, no + 1 );
+        strChk[no] = "0";
+      }
+      if ( no >= strDate.Length )
+      {
+        Array.Resize( ref strDate, no + 1 );
+        strDate[no] = "2020-01-30 AM 12:00:00";
+      }
       noticsChk = ( strChk[no].Equals( "0" ) ? false : true );
 
       // Round-trips through the current culture's string format, so the stored dates must parse
