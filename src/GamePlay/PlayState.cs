@@ -50,10 +50,9 @@ namespace MO.GamePlay
 
             vocal = true;             
 
-            // tempoNo and tempTempo move 5 per step, so selectTempo 2 gives tempoNo 110 (pitch
-            // 1.1) and a label of "x1.1".
+            // tempoNo moves 5 per step, so selectTempo 2 gives tempoNo 110: pitch 1.1 and a label
+            // of "x1.1".
             GM.Ins.playMusicSelect.tempoNo = 100 + LoadingPopup.Ins.secectTempo * 5;
-            tempTempo = 100 + LoadingPopup.Ins.secectTempo * 5;
             SetTempo();
 
             if (GM.Ins.musicListMode == GM.MusicListMode.Arcade || GM.Ins.musicListMode == GM.MusicListMode.Practice)
@@ -274,17 +273,15 @@ namespace MO.GamePlay
         }
                 
 
-        int tempTempo = 100;
         public void BtnTempoUp()
         {
-            // tempoNo stays between 75 and 120; the guard checks it alone, so tempTempo and
-            // selectTempo move in lockstep only while all three start consistent.
+            // tempoNo stays between 75 and 120; the guard checks it alone, so tempoNo and
+            // selectTempo move in lockstep only while both start consistent.
             if(GM.Ins.playMusicSelect.tempoNo >= 120)
             {
                 return;
             }
             GM.Ins.playMusicSelect.tempoNo += 5;
-            tempTempo += 5;
             LoadingPopup.Ins.secectTempo++;
             PlayerPrefs.SetInt("PlayTempo", LoadingPopup.Ins.secectTempo);
             SetTempo();
@@ -297,7 +294,6 @@ namespace MO.GamePlay
                 return;
             }
             GM.Ins.playMusicSelect.tempoNo -= 5;
-            tempTempo -= 5;
             LoadingPopup.Ins.secectTempo--;
             PlayerPrefs.SetInt("PlayTempo", LoadingPopup.Ins.secectTempo);
             SetTempo();
@@ -308,7 +304,7 @@ namespace MO.GamePlay
             // The same factor speeds the game clock and the audio, while the setting pitch gets
             // its inverse; e.g. 1.2 gives 1/1.2 ≈ 0.833.
             float temp = GM.Ins.playMusicSelect.tempoNo * 0.01f;
-            playStateInfo.textTempo.text = "x" + (tempTempo / 100f);
+            playStateInfo.textTempo.text = "x" + (GM.Ins.playMusicSelect.tempoNo / 100f);
 
             PM.ins.gamePlay.SetTempo = temp;
             PM.ins.gameSetting.PlayTempoPitch(1 / temp);
